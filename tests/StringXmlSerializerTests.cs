@@ -1,0 +1,34 @@
+using System;
+using System.Linq;
+using System.Xml.Linq;
+using Xunit;
+
+namespace Ixsara.Engines.WDCEmbEngine.Tests
+{
+    public class StringXmlSerializerTests
+    {
+        [Fact]
+        public void EachDecorationTypeSerializesUnderItsClassNameAndReadsBack()
+        {
+            string xml = StringXmlSerializer.Serialize(Specs.Document("out", Specs.AllDecorations()));
+
+            XElement root = XElement.Parse(xml);
+            Assert.Equal("xml", root.Name.LocalName);
+            Assert.Equal(new[] { "design", "lettering", "team_name_lettering", "scribble", "monogram" },
+                         root.Element("decorations").Elements().Select(e => e.Name.LocalName));
+
+            XmlEngineDocument back = StringXmlSerializer.Deserialize<XmlEngineDocument>(xml);
+            Assert.Equal(5, back.decorations.Count);
+            Assert.Equal("Abc & Co", ((lettering)back.decorations[1]).simple_lettering.text);
+        }
+
+        [Theory]
+        [InlineData("<xml><design_info bogus=\"1\"/></xml>", "Attribute")]
+        [InlineData("<xml><design_info><bogus/></design_info></xml>", "Element")]
+        public void StrictReaderThrowsOnWhatTheClassesDontDeclare(string xml, string kind)
+        {
+            Exception e = Assert.ThrowsAny<Exception>(() => StringXmlSerializer.Deserialize<XmlDesignInfo>(xml));
+            Assert.Matches(@"^Unknown " + kind + @" encountered at \(1, \d+\): bogus\. Expected: ", e.InnerException.Message);
+        }
+    }
+}
