@@ -91,7 +91,7 @@ static char *unescape(char *s)
     while (*r)
     {
         int i = 0;
-        while (i < 5 && strncmp(r, names[i], strlen(names[i])) != 0) i++;
+        while (*r == '&' && i < 5 && strncmp(r, names[i], strlen(names[i])) != 0) i++;
         if (*r == '&' && i < 5) { *w++ = chars[i]; r += strlen(names[i]); }
         else *w++ = *r++;
     }
@@ -179,9 +179,10 @@ static int parse_spec(const char *p, spec *sp)
     memset(sp, 0, sizeof *sp);
     while ((p = strchr(p, '<')) != NULL)
     {
-        const char *end = (p[1] == '?' || p[1] == '!') ? strchr(p, '>') : tag_end(p);
+        int prolog = p[1] == '?' || p[1] == '!';
+        const char *end = prolog ? strchr(p, '>') : tag_end(p);
         if (!end) return -1;
-        if (p[1] == '?' || p[1] == '!') { p = end + 1; continue; }
+        if (prolog) { p = end + 1; continue; }
         if (p[1] == '/')
         {
             if (depth-- == 0) return -1;
@@ -249,7 +250,8 @@ static int write_blank_image(const char *path)
 static int write_file(const char *path, const char *text)
 {
     FILE *f = path ? fopen(path, "wb") : NULL;
-    return f && fwrite(text, 1, strlen(text), f) == strlen(text) && fclose(f) == 0;
+    size_t n = strlen(text);
+    return f && fwrite(text, 1, n, f) == n && fclose(f) == 0;
 }
 
 static char *read_file(const char *path)
