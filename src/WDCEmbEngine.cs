@@ -684,7 +684,9 @@ namespace Ixsara.Engines.WDCEmbEngine
 
         public static T Deserialize<T>(string xmlData, XmlAttributeOverrides overrides) where T : class
         {
-            XmlSerializer serializer = new XmlSerializer(typeof(T), overrides);
+            // Only the constructor without overrides reuses the serialization assembly it generates;
+            // the one with overrides generates and loads a new one on every call.
+            XmlSerializer serializer = overrides == null ? new XmlSerializer(typeof(T)) : new XmlSerializer(typeof(T), overrides);
             return FastDeserialize<T>(xmlData, serializer);
         }
 

@@ -5,6 +5,11 @@ using Xunit;
 
 namespace Ixsara.Engines.WDCEmbEngine.Tests
 {
+    /// <summary>
+    /// Not run beside the other tests, so the count of loaded assemblies below is this class's own.
+    /// </summary>
+    [CollectionDefinition(nameof(StringXmlSerializerTests), DisableParallelization = true)]
+    [Collection(nameof(StringXmlSerializerTests))]
     public class StringXmlSerializerTests
     {
         [Fact]
@@ -20,6 +25,18 @@ namespace Ixsara.Engines.WDCEmbEngine.Tests
             XmlEngineDocument back = StringXmlSerializer.Deserialize<XmlEngineDocument>(xml);
             Assert.Equal(5, back.decorations.Count);
             Assert.Equal("Abc & Co", ((lettering)back.decorations[1]).simple_lettering.text);
+        }
+
+        [Fact]
+        public void RepeatedReadsLoadNoFurtherSerializationAssembly()
+        {
+            string xml = "<xml><design_info num_objects=\"1\"/></xml>";
+            StringXmlSerializer.Deserialize<XmlDesignInfo>(xml);
+            int loaded = AppDomain.CurrentDomain.GetAssemblies().Length;
+
+            for (int i = 0; i < 3; i++)
+                Assert.Equal(1, StringXmlSerializer.Deserialize<XmlDesignInfo>(xml).design_info.num_objects);
+            Assert.Equal(loaded, AppDomain.CurrentDomain.GetAssemblies().Length);
         }
 
         [Theory]
