@@ -541,22 +541,22 @@ namespace Ixsara.Engines.WDCEmbEngine
     {
         public const int ERROR_SUCCESS = 0;
         public const int ERROR_INTERNAL_ERROR = 1359;
-        public const int ERROR_INVALID_VERSION = unchecked((int)0x20000100);
-        public const int ERROR_FILE_VERSION_OBSOLETE = unchecked((int)0x20000106);
-        public const int ERROR_INVALID_DESIGN_EXTENTS_STITCH = unchecked((int)0x21000014);
-        public const int ERROR_UNSUPPORTED_HOOP_FOR_JEF = unchecked((int)0x21000016);
-        public const int ERROR_UNSUPPORTED_HOOP_FOR_SEW = unchecked((int)0x21000017);
-        public const int ERROR_INVALID_HOOP_FOR_MACHINE_MODEL = unchecked((int)0x21000018);
-        public const int ERROR_TOO_MANY_GIGA_HOOPINGS = unchecked((int)0x21000022);
-        public const int ERROR_TOO_MANY_STITCHES_FOR_OLD_JANOME_MACHINE = unchecked((int)0x21000030);
-        public const int ERROR_OBJECT_NOT_COVERED_BY_HOOPINGS = unchecked((int)0x21000031);
-        public const int ERROR_COLOR_SECTION_TOO_BIG = unchecked((int)0x21000032);
-        public const int ERROR_DESIGN_EXCEEDS_MACHINE_STITCH_AREA = unchecked((int)0x21000033);
-        public const int ERROR_BAD_PTR = unchecked((int)0x22100001);
-        public const int ERROR_NOT_A_SINGLE_LETTERING_DESIGN = unchecked((int)0x22100010);
-        public const int ERROR_INCORRECT_XML_DATA_STRUCTURE = unchecked((int)0x22100011);
-        public const int ERROR_INVALID_FILENAME = unchecked((int)0x22100013);
-        public const int ERROR_INVALID_SCRIBBLE_DESIGN = unchecked((int)0x22100021);
+        public const int ERROR_INVALID_VERSION = 0x20000100;
+        public const int ERROR_FILE_VERSION_OBSOLETE = 0x20000106;
+        public const int ERROR_INVALID_DESIGN_EXTENTS_STITCH = 0x21000014;
+        public const int ERROR_UNSUPPORTED_HOOP_FOR_JEF = 0x21000016;
+        public const int ERROR_UNSUPPORTED_HOOP_FOR_SEW = 0x21000017;
+        public const int ERROR_INVALID_HOOP_FOR_MACHINE_MODEL = 0x21000018;
+        public const int ERROR_TOO_MANY_GIGA_HOOPINGS = 0x21000022;
+        public const int ERROR_TOO_MANY_STITCHES_FOR_OLD_JANOME_MACHINE = 0x21000030;
+        public const int ERROR_OBJECT_NOT_COVERED_BY_HOOPINGS = 0x21000031;
+        public const int ERROR_COLOR_SECTION_TOO_BIG = 0x21000032;
+        public const int ERROR_DESIGN_EXCEEDS_MACHINE_STITCH_AREA = 0x21000033;
+        public const int ERROR_BAD_PTR = 0x22100001;
+        public const int ERROR_NOT_A_SINGLE_LETTERING_DESIGN = 0x22100010;
+        public const int ERROR_INCORRECT_XML_DATA_STRUCTURE = 0x22100011;
+        public const int ERROR_INVALID_FILENAME = 0x22100013;
+        public const int ERROR_INVALID_SCRIBBLE_DESIGN = 0x22100021;
 
         /// <summary>
         /// Return the name corresponding to a return code
