@@ -394,7 +394,6 @@ namespace Ixsara.Engines.WDCEmbEngine
             // different threads.
             lock (syncLock)
             {
-                uint rc = 0;
                 System.Reflection.MethodInfo method = dllInterface.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
                 if (method == null)
                 {
@@ -402,11 +401,11 @@ namespace Ixsara.Engines.WDCEmbEngine
                 }
                 // The externs return uint, so the boxed result unboxes only as uint. An exception
                 // thrown during the call arrives wrapped in TargetInvocationException.
-                rc = (uint)method.Invoke(null, methodParams);
+                uint rc = (uint)method.Invoke(null, methodParams);
 
                 // Any non-zero code is treated as failure. The code is reported by its constant
                 // name when ErrorCodes knows it, and in hex otherwise.
-                if (rc != 0)
+                if (rc != ErrorCodes.ERROR_SUCCESS)
                 {
                     throw new Exception("Call to " + methodName + " failed.\nReturn code: " + ErrorCodes.GetErrorCode(rc));
                 }
