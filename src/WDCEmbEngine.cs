@@ -337,8 +337,7 @@ namespace Ixsara.Engines.WDCEmbEngine
             object[] parameters = new object[2] { designFilename, null };
             CallEngineAPI("WDCEmbEngine_GetDesignInfo", parameters);
             string designInfoXml = parameters[1] as string;
-            XmlDesignInfo designInfo = StringXmlSerializer.Deserialize<XmlDesignInfo>(designInfoXml);
-            return designInfo;
+            return StringXmlSerializer.Deserialize<XmlDesignInfo>(designInfoXml);
         }
 
         public static XmlDesignInfo GetDesignInfoAndTrueview(string designFilename)
@@ -346,8 +345,7 @@ namespace Ixsara.Engines.WDCEmbEngine
             object[] parameters = new object[2] { designFilename, null };
             CallEngineAPI("WDCEmbEngine_GetDesignInfoAndTrueview", parameters);
             string designInfoXml = parameters[1] as string;
-            XmlDesignInfo designInfo = StringXmlSerializer.Deserialize<XmlDesignInfo>(designInfoXml);
-            return designInfo;
+            return StringXmlSerializer.Deserialize<XmlDesignInfo>(designInfoXml);
         }
 
         public static XmlDesignInfo GenerateTrueview(XmlEngineDocument xmlEngineDocument)
@@ -358,8 +356,7 @@ namespace Ixsara.Engines.WDCEmbEngine
             object[] parameters = new object[2] { xmlSpec, null };
             CallEngineAPI("WDCEmbEngine_GenerateTrueview", parameters);
             string designInfoXml = parameters[1] as string;
-            XmlDesignInfo designInfo = StringXmlSerializer.Deserialize<XmlDesignInfo>(designInfoXml);
-            return designInfo;
+            return StringXmlSerializer.Deserialize<XmlDesignInfo>(designInfoXml);
         }
 
         public static XmlDesignInfo GenerateDesign(XmlEngineDocument xmlEngineDocument)
@@ -368,8 +365,7 @@ namespace Ixsara.Engines.WDCEmbEngine
             object[] parameters = new object[2] { xmlSpec, null };
             CallEngineAPI("WDCEmbEngine_GenerateDesign", parameters);
             string designInfoXml = parameters[1] as string;
-            XmlDesignInfo designInfo = StringXmlSerializer.Deserialize<XmlDesignInfo>(designInfoXml);
-            return designInfo;
+            return StringXmlSerializer.Deserialize<XmlDesignInfo>(designInfoXml);
         }
 
         public static XmlDesignInfo GenerateLetteringPreview(XmlEngineDocument xmlEngineDocument)
@@ -378,8 +374,7 @@ namespace Ixsara.Engines.WDCEmbEngine
             object[] parameters = new object[2] { xmlSpec, null };
             CallEngineAPI("WDCEmbEngine_GenerateLetteringPreview", parameters);
             string designInfoXml = parameters[1] as string;
-            XmlDesignInfo designInfo = StringXmlSerializer.Deserialize<XmlDesignInfo>(designInfoXml);
-            return designInfo;
+            return StringXmlSerializer.Deserialize<XmlDesignInfo>(designInfoXml);
         }
 
         /// <summary>
@@ -677,8 +672,7 @@ namespace Ixsara.Engines.WDCEmbEngine
 
         public static T Deserialize<T>(string xmlData) where T : class
         {
-            XmlAttributeOverrides overrides = null;
-            return Deserialize<T>(xmlData, overrides);
+            return Deserialize<T>(xmlData, null);
         }
 
         public static T Deserialize<T>(string xmlData, XmlAttributeOverrides overrides) where T : class
@@ -703,8 +697,7 @@ namespace Ixsara.Engines.WDCEmbEngine
                 serializer.UnknownAttribute += new XmlAttributeEventHandler(serializer_UnknownAttribute);
                 serializer.UnknownElement += new XmlElementEventHandler(serializer_UnknownElement);
                 // Wrong root types give null via "as" rather than an exception.
-                T xmlDocument = serializer.Deserialize(xmlReader) as T;
-                return xmlDocument;
+                return serializer.Deserialize(xmlReader) as T;
             }
         }
 
@@ -725,9 +718,7 @@ namespace Ixsara.Engines.WDCEmbEngine
                 // or attribute.
                 xmlWriter.Formatting = System.Xml.Formatting.Indented;
                 serializer.Serialize(xmlWriter, xmlObject);
-                System.Text.StringBuilder strBldr = stringWriter.GetStringBuilder();
-                string xmlData = strBldr.ToString();
-                return xmlData;
+                return stringWriter.ToString();
             }
         }
     }
